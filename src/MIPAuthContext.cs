@@ -97,7 +97,7 @@ namespace MIPAuth
                 if (account != null)
                 {
                     task = _clientApp.AcquireTokenSilent(scopes, account).ExecuteAsync();
-                    mResult = task.Result;
+                    mResult = task.GetAwaiter().GetResult();
                 }
             }
             catch (MsalUiRequiredException)
