@@ -63,8 +63,8 @@ if __name__ == "__main__":
     port, grants_file, cert_file = int(sys.argv[1]), sys.argv[2], sys.argv[3]
     with open(grants_file) as f:
         grants = json.load(f)
-    # A subject of its own each run: cert-sync drops a new certificate that shares an old one's subject hash.
     key_file = os.path.join(tempfile.mkdtemp(), "key.pem")
+    # A subject of its own each run: cert-sync drops a new certificate that shares an old one's subject hash.
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", f"/CN={HOST}/O={secrets.token_hex(8)}",
                     "-addext", "subjectAltName=DNS:" + HOST, "-keyout", key_file, "-out", cert_file],
                    check=True, capture_output=True)
