@@ -126,21 +126,21 @@ namespace MIPAuth
                     task = _clientApp.AcquireTokenInteractive(scopes)
                         .WithAccount(account)
                         .ExecuteAsync();
-                    mResult = task.Result;
+                    mResult = task.GetAwaiter().GetResult();
                 }
                 else if (!String.IsNullOrEmpty(accountIdentifier))
                 {
                     task = _clientApp.AcquireTokenInteractive(scopes)
                         .WithLoginHint(accountIdentifier)
                         .ExecuteAsync();
-                    mResult = task.Result;
+                    mResult = task.GetAwaiter().GetResult();
                 }
                 else
                 {
                     // Get the token without a specific account
                     task = _clientApp.AcquireTokenInteractive(scopes)
                        .ExecuteAsync();
-                    mResult = task.Result;
+                    mResult = task.GetAwaiter().GetResult();
                 }
 
             }

@@ -76,6 +76,7 @@ namespace MIPAuth.Tests
             Assert.NotEqual(0, context.GetErrorCode());
             Assert.NotEqual(-4, context.GetErrorCode());
             Assert.NotEmpty(context.GetErrorMessage());
+            Assert.DoesNotContain(new System.AggregateException().Message, context.GetErrorMessage());
         }
 
         [Fact]
